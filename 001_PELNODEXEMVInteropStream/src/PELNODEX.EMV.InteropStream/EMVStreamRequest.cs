@@ -876,7 +876,7 @@ namespace PELNODEX.EMV.InteropStream
                     noacc = false;
                     break;
                 case "REGISTER_NIT":
-                    result = true;
+                    result = checkRegisterNIT();
                     noacc = false;
                     break;
                 case "READ_CARD":
