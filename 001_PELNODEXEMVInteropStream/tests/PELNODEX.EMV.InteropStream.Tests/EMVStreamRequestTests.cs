@@ -102,8 +102,9 @@ namespace PELNODEX.EMV.InteropStream.Tests
             Assert.Equal(card.maskedCardNumber, response.maskedCardNumber);
 
             Set(emv, "transactionType=SALE terminalId=T0000001 invoice=F004 totalAmount=50.00");
-            Assert.DoesNotContain("track2:", emv.getJsonRequest());
-            Assert.DoesNotContain("keyLabel:", emv.getJsonRequest());
+            string next = emv.getJsonRequest();
+            Assert.DoesNotContain("track2:", next);
+            Assert.DoesNotContain("keyLabel:", next);
         }
 
         [Fact]
