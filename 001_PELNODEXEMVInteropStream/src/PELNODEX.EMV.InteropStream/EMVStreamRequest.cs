@@ -524,6 +524,7 @@ namespace PELNODEX.EMV.InteropStream
                 rTrnInputType = "";
                 appLabel = "";
                 pinBlock = "";
+                accType = "";
                 rTrnInputType = ""; 
             }
              Log = new LogActivity();
@@ -549,7 +550,6 @@ namespace PELNODEX.EMV.InteropStream
              pointsPlan = "";
              paymentPlan = "";
              paymentPlanTerm = "";
-             accType = "";
              debitAccountType = "";
              cashier = "";
              till = "";

@@ -147,6 +147,32 @@ namespace PELNODEX.EMV.InteropStream.Tests
         }
 
         [Fact]
+        public void VerifyCardWithPin_KeptInTheDevice_SendsPinBlockAndAccTypeOnce()
+        {
+            SetRegistry(environmentKey, "ACOPLE_EMV_DIR", Path.Combine(libraryDir, "sdk-pin"));
+            try
+            {
+                EMVStreamRequest emv = Request("transactionType=VERIFY_CARD terminalId=T0000001 keepCardDevice=true");
+                Assert.Equal("3", Parse(emv.sendData()).rTrnInputType);
+
+                Set(emv, "transactionType=SALE terminalId=T0000001 invoice=F007 totalAmount=50.00");
+                string sale = emv.getJsonRequest();
+                Assert.Contains(";pinBlock:9F1C22AB77E0D431;", sale);
+                Assert.Contains(";accType:10;", sale);
+                emv.sendData();
+
+                Set(emv, "transactionType=SALE terminalId=T0000001 invoice=F008 totalAmount=50.00");
+                string next = emv.getJsonRequest();
+                Assert.DoesNotContain("pinBlock:", next);
+                Assert.DoesNotContain("accType:", next);
+            }
+            finally
+            {
+                RemoveRegistry(environmentKey, "ACOPLE_EMV_DIR");
+            }
+        }
+
+        [Fact]
         public void SdkPastEmvTime_AnswersCE()
         {
             SetRegistry(environmentKey, "ACOPLE_EMV_DIR", Path.Combine(libraryDir, "sdk-slow"));

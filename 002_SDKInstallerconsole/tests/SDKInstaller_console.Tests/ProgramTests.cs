@@ -80,8 +80,9 @@ namespace SDKInstaller_console.Tests
             string essentialName = UniqueName(), otherName = UniqueName();
             Process essential = StartProcess(essentialName);
             Process other = StartProcess(otherName);
-            Directory.CreateDirectory(Path.Combine(dir, "sdk.zip"));
+            Directory.CreateDirectory(Path.Combine(dir, "sdk.zip", "bin"));
             File.WriteAllText(Path.Combine(dir, "sdk.zip", "viejo.txt"), "version 1");
+            File.WriteAllText(Path.Combine(dir, "sdk.zip", "bin", "sdk.dll"), "dll 1");
             Configure("N", essentialName, otherName);
 
             Assert.Equal(0, Run("sdk.zip 1").Item1);
@@ -90,7 +91,7 @@ namespace SDKInstaller_console.Tests
             Assert.True(other.WaitForExit(5000));
             Assert.Equal(new[] { "/sdk.zip " }, requests.ToArray());
             Assert.Equal("version 2", File.ReadAllText(Path.Combine(dir, "sdk.zip", "nuevo.txt")));
-            Assert.True(File.Exists(Path.Combine(dir, "sdk.zip", "bin", "sdk.dll")));
+            Assert.Equal("dll", File.ReadAllText(Path.Combine(dir, "sdk.zip", "bin", "sdk.dll")));
             Assert.False(File.Exists(Path.Combine(dir, "sdk.zip", "viejo.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "install_package.zip")));
             string log = File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "logs")).Single());

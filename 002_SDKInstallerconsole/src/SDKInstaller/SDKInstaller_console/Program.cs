@@ -139,7 +139,7 @@ namespace SDKInstaller_console
                 }
                 else
                 {
-                    foreach (FileInfo file in downloadDir.GetFiles())
+                    foreach (FileInfo file in downloadDir.GetFiles("*", SearchOption.AllDirectories))
                         file.Delete();
                 }
                 Console.WriteLine("Descargando Archivos...");
