@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
@@ -568,7 +569,6 @@ namespace PELNODEX.EMV.InteropStream
              localDate = "";
              localTime = "";
              clientEmail = "";
-             noacc = false;
              keepCardDevice = false;
              NITSelected = "";
              path = string.Empty;
@@ -670,12 +670,15 @@ namespace PELNODEX.EMV.InteropStream
                     proc.StartInfo.Arguments = args;
                     proc.StartInfo.RedirectStandardOutput = true;
                     proc.Start();
+                    //se lee la respuesta mientras corre, para que no se bloquee al llenar la tuberia
+                    Task<string> reading = proc.StandardOutput.ReadToEndAsync();
                     procesFinish = proc.WaitForExit(Int32.Parse(timeout));
                     if (procesFinish)
                     {
+                        StringReader output = new StringReader(reading.Result);
                         string ResponseData = "";
-                        while (proc.StandardOutput.Peek() > -1)
-                            ResponseData += proc.StandardOutput.ReadLine();
+                        while (output.Peek() > -1)
+                            ResponseData += output.ReadLine();
                         proc.Close();
                         try
                         {
@@ -687,7 +690,6 @@ namespace PELNODEX.EMV.InteropStream
                         catch (Exception)
                         {
                             result = getResultWhenError(path, "Error al parsear respuesta en EMVStreamResponse");
-                            throw;
                         }
 
                         if (keepCardDevice)
@@ -706,7 +708,6 @@ namespace PELNODEX.EMV.InteropStream
                 }
                 catch (Exception ex)
                 {
-                    System.Windows.Forms.MessageBox.Show(ex.ToString());
                     return getResultWhenError(path, "EXCEPTION: " + ex.ToString());
                 }
 
@@ -783,6 +784,7 @@ namespace PELNODEX.EMV.InteropStream
         private bool checkData()
         {
             bool result = false;
+            noacc = false;
             transactionType = transactionType.ToUpper();
             switch (transactionType)
             {
@@ -1400,6 +1402,7 @@ namespace PELNODEX.EMV.InteropStream
                     stp.Append("invoice:" + invoice.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("avsEntry:" + avsEntry.Trim() + ";");
                     stp.Append("postalCode:" + postalCode.Trim() + ";");
                     if (this.clientEmail != "")
@@ -1430,6 +1433,7 @@ namespace PELNODEX.EMV.InteropStream
                     stp.Append("invoice:" + invoice.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("avsEntry:" + avsEntry.Trim() + ";");
                     stp.Append("address:" + address.Trim() + ";");
                     stp.Append("postalCode:" + postalCode.Trim() + ";");
@@ -1481,6 +1485,7 @@ namespace PELNODEX.EMV.InteropStream
                     stp.Append("invoice:" + invoice.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("avsEntry:" + avsEntry.Trim() + ";");
                     stp.Append("address:" + address.Trim() + ";");
                     stp.Append("postalCode:" + postalCode.Trim() + ";");  
@@ -1516,6 +1521,7 @@ namespace PELNODEX.EMV.InteropStream
                         stp.Append("clientEmail:" + clientEmail.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("authorizationNumber:" + authorizationNumber.Trim() + ";");
                     if (this.till != "")
                     {
@@ -1543,6 +1549,7 @@ namespace PELNODEX.EMV.InteropStream
                         stp.Append("clientEmail:" + clientEmail.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("totalAmount:" + totalAmount.Trim() + ";");
                     stp.Append("authorizationNumber:" + authorizationNumber.Trim() + ";");
                     if (track1 != "")
@@ -1585,6 +1592,7 @@ namespace PELNODEX.EMV.InteropStream
                         stp.Append("clientEmail:" + clientEmail.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("totalAmount:" + totalAmount.Trim() + ";");
                      stp.Append("paymentType:" + paymentType.Trim() + ";");
                     stp.Append("currency:" + currency.Trim() + ";");
@@ -1628,6 +1636,7 @@ namespace PELNODEX.EMV.InteropStream
                         stp.Append("clientEmail:" + clientEmail.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     if (this.till != "")
                     {
                         stp.Append("till:" + till.Trim() + ";");
@@ -1654,6 +1663,7 @@ namespace PELNODEX.EMV.InteropStream
                         stp.Append("clientEmail:" + clientEmail.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("totalAmount:" + totalAmount.Trim() + ";");
                     stp.Append("currency:" + currency.Trim() + ";");
                     if (this.till != "")
@@ -1682,6 +1692,7 @@ namespace PELNODEX.EMV.InteropStream
                         stp.Append("clientEmail:" + clientEmail.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("avsEntry:" + avsEntry.Trim() + ";");
                     stp.Append("postalCode:" + postalCode.Trim() + ";");
                     stp.Append("address:" + address.Trim() + ";");
@@ -1710,6 +1721,7 @@ namespace PELNODEX.EMV.InteropStream
                     stp.Append("invoice:" + invoice.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("avsEntry:" + avsEntry.Trim() + ";");
                     stp.Append("postalCode:" + postalCode.Trim() + ";");
                     if (this.clientEmail != "")
@@ -1743,6 +1755,7 @@ namespace PELNODEX.EMV.InteropStream
                     stp.Append("invoice:" + invoice.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("avsEntry:" + avsEntry.Trim() + ";");
                     stp.Append("postalCode:" + postalCode.Trim() + ";");
                     if (this.clientEmail != "")
@@ -1793,6 +1806,7 @@ namespace PELNODEX.EMV.InteropStream
                         stp.Append("clientEmail:" + clientEmail.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("remittanceCode:" + remittanceCode.Trim() + ";");
                     stp.Append("clientId:" + clientId.Trim() + ";");
                     if (this.till != "")
@@ -1819,6 +1833,7 @@ namespace PELNODEX.EMV.InteropStream
                     stp.Append("invoice:" + invoice.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("avsEntry:" + avsEntry.Trim() + ";");
                     stp.Append("postalCode:" + postalCode.Trim() + ";");
                     if (this.clientEmail != "")
@@ -1856,6 +1871,7 @@ namespace PELNODEX.EMV.InteropStream
                         stp.Append("clientEmail:" + clientEmail.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("totalAmount:" + totalAmount.Trim() + ";");
                     stp.Append("pointsPlan:" + pointsPlan.Trim() + ";");
                     stp.Append("cashier:" + cashier.Trim() + ";");
@@ -1892,6 +1908,7 @@ namespace PELNODEX.EMV.InteropStream
                         stp.Append("clientEmail:" + clientEmail.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("pointsPlan:" + pointsPlan.Trim() + ";");
                     if (this.till != "")
                     {
@@ -1919,6 +1936,7 @@ namespace PELNODEX.EMV.InteropStream
                         stp.Append("clientEmail:" + clientEmail.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("totalAmount:" + totalAmount.Trim() + ";");
                     stp.Append("taxAmount:" + taxAmount.Trim() + ";");
                     stp.Append("tipAmount:" + tipAmount.Trim() + ";");
@@ -1950,6 +1968,7 @@ namespace PELNODEX.EMV.InteropStream
                         stp.Append("clientEmail:" + clientEmail.Trim() + ";");
                     stp.Append("accountNumber:" + accountNumber.Trim() + ";");
                     stp.Append("expirationDate:" + expirationDate.Trim() + ";");
+                    stp.Append(getEntryData());
                     stp.Append("totalAmount:" + totalAmount.Trim() + ";");
                     stp.Append("localDate:" + localDate.Trim() + ";");
                     stp.Append("localTime:" + localTime.Trim() + ";");
@@ -2126,6 +2145,22 @@ namespace PELNODEX.EMV.InteropStream
             return stp.ToString();
         }
 
+
+        /// <summary>
+        /// Metodo que arma el modo de ingreso de la tarjeta y, si se ingreso,
+        /// su código de seguridad, calculados en manualentry() y checkOTP().
+        /// </summary>
+        private string getEntryData()
+        {
+            string entryData = string.Empty;
+            if (!String.IsNullOrEmpty(entryMode))
+            {
+                entryData = "entryMode:" + entryMode.Trim() + ";";
+                if (securityCodeEntry != null)
+                    entryData += "securityCode:" + securityCode.Trim() + ";securityCodeEntry:" + securityCodeEntry.Trim() + ";";
+            }
+            return entryData;
+        }
 
         private string SetTerminals()
         {

@@ -173,20 +173,41 @@ namespace PELNODEX.EMV.InteropStream.Tests
         }
 
         [Fact]
-        public void SdkPastEmvTime_AnswersCE()
+        public void SdkPastEmvTime_AnswersCE_ALargeAnswerInTimeIsRead()
         {
             SetRegistry(environmentKey, "ACOPLE_EMV_DIR", Path.Combine(libraryDir, "sdk-slow"));
-            SetRegistry(environmentKey, "EMV_TIME", "1000");
+            SetRegistry(environmentKey, "EMV_TIME", "3000");
             try
             {
                 EMVStreamResponse response = Parse(Request("transactionType=ECHO_TEST").sendData());
                 Assert.Equal("CE", response.responseCode);
                 Assert.Equal("El proceso finalizo inesperadamente.", response.errorDescription);
+
+                SetRegistry(environmentKey, "ACOPLE_EMV_DIR", Path.Combine(libraryDir, "sdk-large"));
+                response = Parse(Request("transactionType=ECHO_TEST").sendData());
+                Assert.Equal("00", response.responseCode);
+                Assert.Equal(100000, response.voucher.Length);
             }
             finally
             {
                 RemoveRegistry(environmentKey, "ACOPLE_EMV_DIR");
                 RemoveRegistry(environmentKey, "EMV_TIME");
+            }
+        }
+
+        [Fact]
+        public void MissingSdk_AnswersCEWithoutADialog()
+        {
+            SetRegistry(environmentKey, "ACOPLE_EMV_DIR", Path.Combine(libraryDir, "sin-sdk"));
+            try
+            {
+                EMVStreamResponse response = Parse(Request("transactionType=ECHO_TEST").sendData());
+                Assert.Equal("CE", response.responseCode);
+                Assert.StartsWith("EXCEPTION: ", response.errorDescription);
+            }
+            finally
+            {
+                RemoveRegistry(environmentKey, "ACOPLE_EMV_DIR");
             }
         }
 
@@ -219,12 +240,21 @@ namespace PELNODEX.EMV.InteropStream.Tests
         }
 
         [Fact]
-        public void RejectedRequestWithManualCard_NeedsNoEnter()
+        public void ManualCard_SendsItsSecurityCode_AndNeedsNoEnter()
         {
-            EMVStreamRequest emv = Request("transactionType=SALE terminalId=T0000001 totalAmount=10.00 accountNumber=4000123412341234 expirationDate=2812");
+            EMVStreamRequest emv = Request("transactionType=SALE terminalId=T0000001 totalAmount=10.00 accountNumber=4000123412341234 expirationDate=2812 securityCode=123");
 
             Assert.Equal("EV", Parse(emv.sendData()).responseCode);
             Assert.True(emv.getaccstat());
+
+            Set(emv, "invoice=F009");
+            Assert.Contains(";entryMode:MNL;securityCode:123;securityCodeEntry:1;", emv.getJsonRequest());
+            Assert.Equal("00", Parse(emv.sendData()).responseCode);
+            Assert.True(emv.getaccstat());
+
+            Set(emv, "transactionType=SALE terminalId=T0000001 invoice=F010 totalAmount=10.00");
+            emv.sendData();
+            Assert.False(emv.getaccstat());
         }
 
         // Asigna las propiedades por su nombre, como lo hace un cliente COM.

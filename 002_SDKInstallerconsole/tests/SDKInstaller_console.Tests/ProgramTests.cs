@@ -121,14 +121,27 @@ namespace SDKInstaller_console.Tests
         }
 
         [Fact]
-        public void BasicAuth_SendsTheProgramsUserAndPassword()
+        public void BasicAuth_SendsTheConfiguredUserAndPassword()
         {
             Configure("S", UniqueName(), UniqueName());
 
             Run("sdk.zip 1");
 
-            string token = Convert.ToBase64String(Encoding.ASCII.GetBytes("myusername:mypassword"));
+            string token = Convert.ToBase64String(Encoding.ASCII.GetBytes("cajero:clave1"));
             Assert.Equal(new[] { "/sdk.zip Basic " + token }, requests.ToArray());
+        }
+
+        [Fact]
+        public void OtherWorkingDirectory_InstallsBesideTheProgram()
+        {
+            string other = Path.Combine(dir, "otra");
+            Directory.CreateDirectory(other);
+            Configure("N", UniqueName(), UniqueName());
+
+            Run("sdk.zip 1", other);
+
+            Assert.Equal("version 2", File.ReadAllText(Path.Combine(dir, "sdk.zip", "nuevo.txt")));
+            Assert.Empty(Directory.GetFileSystemEntries(other));
         }
 
         [Fact]
@@ -148,6 +161,7 @@ namespace SDKInstaller_console.Tests
                 "<configuration><appSettings>" +
                 "<add key=\"repoUrl\" value=\"" + repoUrl + "\" />" +
                 "<add key=\"basicAuth\" value=\"" + basicAuth + "\" />" +
+                "<add key=\"username\" value=\"cajero\" /><add key=\"password\" value=\"clave1\" />" +
                 "<add key=\"processesNotToKill\" value=\"" + processesNotToKill + "\" />" +
                 "<add key=\"processesToKill\" value=\"" + processesToKill + "\" />" +
                 "</appSettings></configuration>");
@@ -168,11 +182,11 @@ namespace SDKInstaller_console.Tests
             return "sdkt" + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
 
-        Tuple<int, string> Run(string arguments)
+        Tuple<int, string> Run(string arguments, string workingDirectory = null)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono", "SDKInstaller_console.exe " + arguments)
+            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(dir, "SDKInstaller_console.exe") + " " + arguments)
             {
-                WorkingDirectory = dir,
+                WorkingDirectory = workingDirectory ?? dir,
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };

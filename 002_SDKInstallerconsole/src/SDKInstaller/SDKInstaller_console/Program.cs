@@ -117,6 +117,10 @@ namespace SDKInstaller_console
 
             logger.Info("Repo Url: " + url);
 
+            //Descarga y extrae en la carpeta del programa, la que recibe replace.bat
+            string path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            Directory.SetCurrentDirectory(path);
+
             string downloadPath = "install_package.zip";
             string extractPath = fileName;
 
@@ -124,8 +128,8 @@ namespace SDKInstaller_console
             {
                 if(basicAuth == "S")
                 {
-                    String username = "myusername";
-                    String password = "mypassword";
+                    String username = ConfigurationSettings.AppSettings.Get("username");
+                    String password = ConfigurationSettings.AppSettings.Get("password");
                     var token = Convert.ToBase64String(Encoding.ASCII.GetBytes(username + ":" + password));
                     client.Headers[HttpRequestHeader.Authorization] = "Basic " + token;
                 }
@@ -156,8 +160,6 @@ namespace SDKInstaller_console
                 Console.WriteLine("Finalizando instalacion");
                 logger.Info("Finalizando instalacion, ejecutando .BAT");
                 
-                string path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-
                 String newPath = "\"" + path + "\"";
                 extractPath = "\"" + path + "\\" + extractPath + "\"";
 
