@@ -28,7 +28,7 @@ namespace PELNODEX.EMV.InteropStream
         #region Campos/Propiedades
 
         /// <summary>
-        /// Tipo de transacUId a ejecutar.
+        /// Tipo de transacción a ejecutar.
         /// campo Obligatorio
         /// STRING [20].
         /// </summary>
@@ -130,7 +130,7 @@ namespace PELNODEX.EMV.InteropStream
         public string invoice { get; set; }
 
         /// <summary>
-        /// Moneda en la que se ejecuta la transacUId.
+        /// Moneda en la que se ejecuta la transacción.
         /// campo Obligatorio para transacciones de pago.
         /// STRING 3.
         /// Valores .
@@ -1393,7 +1393,6 @@ namespace PELNODEX.EMV.InteropStream
                 kpd = "ON";
             else
                 kpd = "OFF";
-            string confirmCardRemoval = this.keepCardDevice.ToString();
             switch (transactionType)
             {
                 case "AUTHORIZATION":
@@ -2231,9 +2230,8 @@ namespace PELNODEX.EMV.InteropStream
                 File.Delete(path + "/transactionResult.dat");
                 return stream;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string t = ex.ToString();
                 return "";
             }
         }
@@ -2247,9 +2245,8 @@ namespace PELNODEX.EMV.InteropStream
                 File.Delete(path + "/tempSignature.dat");
                 return stream;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string t = ex.ToString();
                 return "";
             }
         }
