@@ -7,7 +7,6 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using NLog;
-using ConfigurationSettings = System.Configuration.ConfigurationSettings;
 
 using System.IO;
 using System.IO.Compression;
@@ -40,7 +39,6 @@ namespace SDKInstaller_console
                 if (status == 1)
                 {
                     Console.WriteLine("Estatus 1, instalacio forzada " + fileName);
-                    List<String> processesNotToKill = new List<String>();
                     List<String> results = ConfigurationSettings.AppSettings.Get("processesNotToKill").Split(',').ToList();
                     Console.WriteLine("Eliminado procesos");
                     foreach (String result in results)
@@ -52,7 +50,6 @@ namespace SDKInstaller_console
                         }
                     }
 
-                    List<String> processesToKill = new List<String>();
                     List<String> results2 = ConfigurationSettings.AppSettings.Get("processesToKill").Split(',').ToList();
                     foreach (String result2 in results2)
                     {
@@ -69,7 +66,6 @@ namespace SDKInstaller_console
                 {
                     Console.WriteLine("Status 2, no eliminar procesos escenciales");
                     logger.Info("Verificando procesos escenciales");
-                    List<String> processesNotToKill = new List<String>();
                     List<String> results = ConfigurationSettings.AppSettings.Get("processesNotToKill").Split(',').ToList();
                     foreach (String result in results)
                     {
@@ -86,7 +82,6 @@ namespace SDKInstaller_console
 
                     Console.WriteLine("Status 2, eliminar procesos no escenciales");
                     logger.Info("Eliminando procesos no escenciales");
-                    List<String> processesToKill = new List<String>();
                     List<String> results2 = ConfigurationSettings.AppSettings.Get("processesToKill").Split(',').ToList();
                     foreach (String result2 in results2)
                     {
@@ -148,7 +143,7 @@ namespace SDKInstaller_console
                 }
                 Console.WriteLine("Descargando Archivos...");
                 logger.Info("Descargando Archivos...");
-                client.DownloadFile(url, "install_package.zip");
+                client.DownloadFile(url, downloadPath);
                 Console.WriteLine("Descomprimiendo paquetes");
                 logger.Info("Descomprimiendo paquetes");
                 ZipFile.ExtractToDirectory(downloadPath, extractPath);
@@ -156,14 +151,14 @@ namespace SDKInstaller_console
                 logger.Info("Finalizando instalacion");
                 Console.WriteLine("Eliminando archivo");
                 logger.Info("Eliminando archivo");
-                File.Delete("install_package.zip");
+                File.Delete(downloadPath);
                 Console.WriteLine("Finalizando instalacion");
                 logger.Info("Finalizando instalacion, ejecutando .BAT");
                 
                 String newPath = "\"" + path + "\"";
                 extractPath = "\"" + path + "\\" + extractPath + "\"";
 
-                String copyPath = String.Format(path + "\\");
+                String copyPath = path + "\\";
 
                 Process myProcess = new Process {
                     StartInfo = {
